@@ -124,12 +124,12 @@ namespace SOLNOTEC.Device.Helvar
 
         public static string query(int command, string parameters = "")
         {
-            return string.Format("?{0}#{1}#", command, string.IsNullOrEmpty(parameters) ? string.Empty : ":" + parameters);
+            return string.Format("V:1,C:{0}{1}", command, string.IsNullOrEmpty(parameters) ? string.Empty : "," + parameters);
         }
 
         public static string setLevel(string address, int percent, long fadeMs)
         {
-            return string.Format("@{0},{1}:{2},{3}", cLevelDevice, Math.Max(0, Math.Min(cDevices, percent)), fadeUnits(fadeMs), address);
+            return string.Format("V:1,C:{0},L:{1},F:{2},@{3}", cLevelDevice, Math.Max(0, Math.Min(cDevices, percent)), fadeUnits(fadeMs), address);
         }
 
         /// <summary>

@@ -311,7 +311,7 @@ namespace SOLNOTEC.Device.Helvar
                         if (!mayRun())
                             return;
 
-                        foreach (KeyValuePair<int, long> active in HelvarMessage.devices(this.query(HelvarMessage.query(100, string.Format(@"V:1,C:2,G:{0},R:{1},S:{2}", router.Key, router.Value, subnet)))))
+                        foreach (KeyValuePair<int, long> active in HelvarMessage.devices(this.query(HelvarMessage.query(100, string.Format(@"@{0}.{1}.{2}", router.Key, router.Value, subnet)))))
                         {
                             if (!mayRun())
                                 return;
@@ -322,12 +322,12 @@ namespace SOLNOTEC.Device.Helvar
 
                             // Bus address is cluster.router.subnet.device, for example 1.2.3.15.
                             string address = string.Format(@"{0}.{1}.{2}.{3}", router.Key, router.Value, subnet, active.Key);
-                            string level = this.query(HelvarMessage.query(152, @"?" + address));
+                            string level = this.query(HelvarMessage.query(152, @"@" + address));
                             // A device with no level reply is not added.
                             if (level == null)
                                 continue;
 
-                            string name = this.query(HelvarMessage.query(106, @"?" + address));
+                            string name = this.query(HelvarMessage.query(106, @"@" + address));
                             // addLight always returns true, so count includes lights that already
                             // existed.
                             if (this.addLight(address, active.Value, name, level))
@@ -344,7 +344,7 @@ namespace SOLNOTEC.Device.Helvar
                     if (!mayRun())
                         return;
                     if (int.TryParse(item, out int group))
-                        groups[group] = HelvarMessage.items(this.query(HelvarMessage.query(164, string.Format(@"?G:{0}", group))));
+                        groups[group] = HelvarMessage.items(this.query(HelvarMessage.query(164, string.Format(@"G:{0}", group))));
                 }
 
                 lock (this.mLightsLock)
@@ -438,7 +438,7 @@ namespace SOLNOTEC.Device.Helvar
             lock (this.mRunningGetLevelAddress)
                 this.mRunningGetLevelAddress.Remove(address);
 
-            if (HelvarMessage.percent(this.query(HelvarMessage.query(152, @"?" + address)), out int level))
+            if (HelvarMessage.percent(this.query(HelvarMessage.query(152, @"@" + address)), out int level))
                 this.updateLevel(address, level);
         }
 
@@ -472,7 +472,7 @@ namespace SOLNOTEC.Device.Helvar
             SOLNOTECTimer timer = null;
             timer = new SOLNOTECTimer((string tempstring) =>
             {
-                this.readLevel(address);
+                respond();
                 SOLNOTECTimer oldTimer;
                 lock (this.mRestoreTimers)
                 {
@@ -650,7 +650,7 @@ namespace SOLNOTEC.Device.Helvar
                 if (!message.isCommand)
                     return;
 
-                int delay = message.number("DelayAfterCommand", 0);
+                int delay = message.number("F", 0);
                 switch (message.Command)
                 {
                     // A known group updates each member's level directly. An unknown group is read
@@ -658,20 +658,20 @@ namespace SOLNOTEC.Device.Helvar
                     case 13:
                         List<string> addresses;
                         lock (this.mLightsLock)
-                            if (!this.mGroups.TryGetValue(message.number("Group", -1), out addresses))
+                            if (!this.mGroups.TryGetValue(message.number("G", -1), out addresses))
                                 addresses = null;
 
-                        if (addresses == null) this.readGroup(message.number("Group", -1));
-                        else foreach (string address in addresses) this.updateLevel(address, message.number("Percent", 0));
+                        if (addresses == null) this.readGroup(message.number("G", -1));
+                        else foreach (string address in addresses) this.updateLevel(address, message.number("L", 0));
                         break;
                     case 14:
-                        this.updateLevel(message.Address, message.number("Percent", 0));
+                        this.updateLevel(message.Address, message.number("L", 0));
                         break;
                     case 11:
                     case 15:
                     case 17:
                         // Group defaults to 1 when the message has none.
-                        int group = message.number("Group", 1);
+                        int group = message.number("G", 1);
                         this.setAfter(string.Format(@"?G:{0}", group), () => this.readGroup(group), delay);
                         break;
                     case 12:
@@ -707,7 +707,7 @@ namespace SOLNOTEC.Device.Helvar
                 }
                 else if (message.Command != this.mQueryMessage.Command ||
                     message.Address != this.mQueryMessage.Address ||
-                    message.number("Group", 0) != this.mQueryMessage.number("Group", 0))
+                    message.number("G", 0) != this.mQueryMessage.number("G", 0))
                 {
                     return;
                 }
