@@ -31,8 +31,8 @@ namespace SOLNOTEC.Support
         {
             _polling.onException = onException;
             _polling.onTimedout = check;
-            _polling.Start(1);
             check();
+            _polling.Start(1);
         }
 
         private void check()

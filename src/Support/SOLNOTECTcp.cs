@@ -110,6 +110,7 @@ namespace SOLNOTEC.Support
             bool	Failing = false;
             while (isCurrent(generation))
             {
+                bool	Up = false;
                 TcpClient	Client = new TcpClient(address.AddressFamily);
                 try
                 {
@@ -126,6 +127,7 @@ namespace SOLNOTEC.Support
                     if (Connected)
                         onReconnected?.Invoke();
                     Connected = true;
+                    Up = true;
                     Failing = false;
                     receive(Client, generation);
                 }
@@ -149,7 +151,7 @@ namespace SOLNOTEC.Support
                     _isConnected = false;
                     _client = null;
                 }
-                if (Connected)
+                if (Up)
                     onDisconnected?.Invoke();
                 if (!autoReconnect || stop.WaitOne(cRetryMs))
                     break;
