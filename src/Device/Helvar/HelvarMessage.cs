@@ -129,7 +129,7 @@ namespace SOLNOTEC.Device.Helvar
 
         public static string setLevel(string address, int percent, long fadeMs)
         {
-            return string.Format("V:1,C:{0},L:{1},F:{2},@{3}", cLevelDevice, Math.Max(0, Math.Min(cDevices, percent)), fadeUnits(fadeMs), address);
+            return string.Format("V:1,C:{0},L:{1},F:{2},@{3}", cLevelDevice, Math.Max(0, Math.Min(100, percent)), fadeUnits(fadeMs), address);
         }
 
         /// <summary>

@@ -284,7 +284,7 @@ namespace SOLNOTEC.Device.Helvar
                     return;
 
                 List<KeyValuePair<int, int>> routers = new List<KeyValuePair<int, int>>();
-                foreach (string item in HelvarMessage.items(this.query(HelvarMessage.query(108, string.Empty))))
+                foreach (string item in HelvarMessage.items(this.query(HelvarMessage.query(HelvarMessage.cRouters, string.Empty))))
                 {
                     int cluster, router;
                     if (HelvarMessage.router(item, out cluster, out router))
@@ -311,7 +311,7 @@ namespace SOLNOTEC.Device.Helvar
                         if (!mayRun())
                             return;
 
-                        foreach (KeyValuePair<int, long> active in HelvarMessage.devices(this.query(HelvarMessage.query(100, string.Format(@"@{0}.{1}.{2}", router.Key, router.Value, subnet)))))
+                        foreach (KeyValuePair<int, long> active in HelvarMessage.devices(this.query(HelvarMessage.query(HelvarMessage.cDevices, string.Format(@"@{0}.{1}.{2}", router.Key, router.Value, subnet)))))
                         {
                             if (!mayRun())
                                 return;
@@ -322,12 +322,12 @@ namespace SOLNOTEC.Device.Helvar
 
                             // Bus address is cluster.router.subnet.device, for example 1.2.3.15.
                             string address = string.Format(@"{0}.{1}.{2}.{3}", router.Key, router.Value, subnet, active.Key);
-                            string level = this.query(HelvarMessage.query(152, @"@" + address));
+                            string level = this.query(HelvarMessage.query(HelvarMessage.cLoadLevel, @"@" + address));
                             // A device with no level reply is not added.
                             if (level == null)
                                 continue;
 
-                            string name = this.query(HelvarMessage.query(106, @"@" + address));
+                            string name = this.query(HelvarMessage.query(HelvarMessage.cDescription, @"@" + address));
                             // addLight always returns true, so count includes lights that already
                             // existed.
                             if (this.addLight(address, active.Value, name, level))
@@ -339,12 +339,12 @@ namespace SOLNOTEC.Device.Helvar
                 // Groups are gathered first and swapped in under the lock in one step. A pass cut
                 // short keeps the old groups.
                 Dictionary<int, List<string>> groups = new Dictionary<int, List<string>>();
-                foreach (string item in HelvarMessage.items(this.query(HelvarMessage.query(165, string.Empty))))
+                foreach (string item in HelvarMessage.items(this.query(HelvarMessage.query(HelvarMessage.cGroups, string.Empty))))
                 {
                     if (!mayRun())
                         return;
                     if (int.TryParse(item, out int group))
-                        groups[group] = HelvarMessage.items(this.query(HelvarMessage.query(164, string.Format(@"G:{0}", group))));
+                        groups[group] = HelvarMessage.items(this.query(HelvarMessage.query(HelvarMessage.cGroupDevices, string.Format(@"G:{0}", group))));
                 }
 
                 lock (this.mLightsLock)
@@ -438,7 +438,7 @@ namespace SOLNOTEC.Device.Helvar
             lock (this.mRunningGetLevelAddress)
                 this.mRunningGetLevelAddress.Remove(address);
 
-            if (HelvarMessage.percent(this.query(HelvarMessage.query(152, @"@" + address)), out int level))
+            if (HelvarMessage.percent(this.query(HelvarMessage.query(HelvarMessage.cLoadLevel, @"@" + address)), out int level))
                 this.updateLevel(address, level);
         }
 
@@ -480,7 +480,7 @@ namespace SOLNOTEC.Device.Helvar
                     if (this.mRestoreTimers.TryGetValue(address, out oldTimer) && ReferenceEquals(oldTimer, timer))
                         this.mRestoreTimers.Remove(address);
                 }
-            }, (Math.Min(delay, 65535) * 10) + 500, false, true);
+            }, (Math.Min(delay, HelvarMessage.fadeMax) * 10) + 500, false, true);
 
             lock (this.mRestoreTimers)
             {
@@ -518,7 +518,7 @@ namespace SOLNOTEC.Device.Helvar
         {
             this.onConsole?.Invoke(@"Console(" + tempstring);
             // Frames a message as '>' + text + '#'.
-            this.sendMessage(string.Format(@"{0}{1}{2}", '>', tempstring, '#'));
+            this.sendMessage(string.Format(@"{0}{1}{2}", HelvarMessage.cCommand, tempstring, HelvarMessage.cEnd));
         }
 
         private bool sendMessage(string line)
@@ -560,7 +560,7 @@ namespace SOLNOTEC.Device.Helvar
             {
                 this.mQueryCommand = command;
                 // The parsed request is used to match replies by command, address and group.
-                this.mQueryMessage = HelvarMessage.parse(@">" + command, false, false);
+                this.mQueryMessage = HelvarMessage.parse(HelvarMessage.cCommand + command, false, false);
                 this.mQueryError = false;
                 this.mQueryMore = false;
                 this.mReplyValues.Clear();
@@ -569,7 +569,7 @@ namespace SOLNOTEC.Device.Helvar
 
             // Returns null on a send failure, a 5000 ms timeout, an error reply or an empty
             // answer. Several answer parts are joined with '#'.
-            if (this.sendMessage(string.Format(@"{0}{1}{2}", '>', command, '#')) &&
+            if (this.sendMessage(string.Format(@"{0}{1}{2}", HelvarMessage.cCommand, command, HelvarMessage.cEnd)) &&
                 this.mQueryEvent.WaitOne(5000))
             {
                 lock (this.mQueryLock)
@@ -608,11 +608,11 @@ namespace SOLNOTEC.Device.Helvar
                 {
                     string buffer = this.mReceiveBuffer.ToString();
                     // '#' ends a message, and '$' ends a part with more to follow.
-                    int index = buffer.IndexOfAny(new[] { '#', '$' });
+                    int index = buffer.IndexOfAny(new[] { HelvarMessage.cEnd, HelvarMessage.cPartial });
                     if (index < 0)
                         break;
 
-                    bool more = buffer[index] == '$';
+                    bool more = buffer[index] == HelvarMessage.cPartial;
                     bool extended = this.mReceiveExtended;
                     string line = buffer.Substring(0, index);
                     this.mReceiveBuffer.Remove(0, index + 1);
@@ -621,7 +621,7 @@ namespace SOLNOTEC.Device.Helvar
                     {
                         // Noise before the first message marker is dropped. A line with no marker
                         // is discarded.
-                        int start = line.IndexOfAny(new[] { '>', '<', '?', '!' });
+                        int start = line.IndexOfAny(new[] { HelvarMessage.cCommand, HelvarMessage.cInternal, HelvarMessage.cReply, HelvarMessage.cError });
                         if (start < 0)
                             continue;
                         line = line.Substring(start);
@@ -655,7 +655,7 @@ namespace SOLNOTEC.Device.Helvar
                 {
                     // A known group updates each member's level directly. An unknown group is read
                     // back instead.
-                    case 13:
+                    case HelvarMessage.cLevelGroup:
                         List<string> addresses;
                         lock (this.mLightsLock)
                             if (!this.mGroups.TryGetValue(message.number("G", -1), out addresses))
@@ -664,19 +664,19 @@ namespace SOLNOTEC.Device.Helvar
                         if (addresses == null) this.readGroup(message.number("G", -1));
                         else foreach (string address in addresses) this.updateLevel(address, message.number("L", 0));
                         break;
-                    case 14:
+                    case HelvarMessage.cLevelDevice:
                         this.updateLevel(message.Address, message.number("L", 0));
                         break;
-                    case 11:
-                    case 15:
-                    case 17:
+                    case HelvarMessage.cRecallGroup:
+                    case HelvarMessage.cProportionGroup:
+                    case HelvarMessage.cModifyGroup:
                         // Group defaults to 1 when the message has none.
                         int group = message.number("G", 1);
                         this.setAfter(string.Format(@"?G:{0}", group), () => this.readGroup(group), delay);
                         break;
-                    case 12:
-                    case 16:
-                    case 18:
+                    case HelvarMessage.cRecallDevice:
+                    case HelvarMessage.cProportionDevice:
+                    case HelvarMessage.cModifyDevice:
                         string address2 = message.Address;
                         this.setAfter(@"?" + address2, () => this.readLevel(address2), delay);
                         break;
