@@ -37,11 +37,11 @@ namespace SOLNOTEC.Device.Helvar
         /// Addresses whose level read is queued and not yet started. This stops repeated requests
         /// from piling up duplicate reads.
         /// </summary>
-        private readonly HashSet<string> mRunningGetLevelAddress = new HashSet<string>();
+        private readonly HashSet<string> mPendingLevelReads = new HashSet<string>();
         /// <summary>
         /// At most one delayed re-read per key. A newer one replaces and disposes the older.
         /// </summary>
-        private readonly Dictionary<string, SOLNOTECTimer> mRestoreTimers = new Dictionary<string, SOLNOTECTimer>();
+        private readonly Dictionary<string, SOLNOTECTimer> mDelayedReadTimers = new Dictionary<string, SOLNOTECTimer>();
         private readonly StringBuilder mReceiveBuffer = new StringBuilder();
         /// <summary>
         /// A stateful decoder keeps a multi-byte UTF-8 character that is split across two receive
@@ -78,17 +78,16 @@ namespace SOLNOTEC.Device.Helvar
             : base()
         {
             this.mClient.onException = this.onClientException;
-            // An invalid address goes to the Console(Exception) overload, which raises
-            // onInvalidIP.
-            this.mClient.onInvalidAddress = this.Console;
+            // An invalid address raises onInvalidIP.
+            this.mClient.onInvalidAddress = this.onClientInvalidAddress;
             this.mClient.onConnected = this.onConnected;
             this.mClient.onReconnected = this.onReconnected;
             this.mClient.onDisconnected = this.onClientDisconnected;
             this.mClient.onRx = this.onRx;
             this.mClient.traceRx = false;
             this.mReceiveQueue.onDequeued = this.receiveMessage;
-            // Queued commands go to the Console(string) overload, which frames and sends them.
-            this.mCommandQueue.onDequeued = this.Console;
+            // Queued commands go to sendCommand, which frames and sends them.
+            this.mCommandQueue.onDequeued = this.sendCommand;
             // Actions run one after another, so a blocking query delays every later refresh and
             // level read.
             this.mActionQueue.onDequeued = delegate(Action action) { action(); };
@@ -138,11 +137,11 @@ namespace SOLNOTEC.Device.Helvar
             this.mClient.UnLink();
             this.mClient.Dispose();
             this.mQueryEvent.Set();
-            lock (this.mRestoreTimers)
+            lock (this.mDelayedReadTimers)
             {
-                foreach (SOLNOTECTimer timer in this.mRestoreTimers.Values)
+                foreach (SOLNOTECTimer timer in this.mDelayedReadTimers.Values)
                     timer.Dispose();
-                this.mRestoreTimers.Clear();
+                this.mDelayedReadTimers.Clear();
             }
             this.mReceiveQueue.Dispose();
             this.mCommandQueue.Dispose();
@@ -243,8 +242,8 @@ namespace SOLNOTEC.Device.Helvar
             this.mCommandQueue.Clear();
             this.mActionQueue.Clear();
 
-            lock (this.mRunningGetLevelAddress)
-                this.mRunningGetLevelAddress.Clear();
+            lock (this.mPendingLevelReads)
+                this.mPendingLevelReads.Clear();
 
             // A new id makes any refresh from the previous connection stop at its next mayRun
             // check.
@@ -415,10 +414,10 @@ namespace SOLNOTEC.Device.Helvar
             if (!this.mConnected || string.IsNullOrEmpty(address))
                 return;
 
-            lock (this.mRunningGetLevelAddress)
+            lock (this.mPendingLevelReads)
             {
                 // An address already pending is not queued again.
-                if (!this.mRunningGetLevelAddress.Add(address))
+                if (!this.mPendingLevelReads.Add(address))
                     return;
             }
 
@@ -426,8 +425,8 @@ namespace SOLNOTEC.Device.Helvar
                 return;
 
             // Releases the reservation so a later request can retry.
-            lock (this.mRunningGetLevelAddress)
-                this.mRunningGetLevelAddress.Remove(address);
+            lock (this.mPendingLevelReads)
+                this.mPendingLevelReads.Remove(address);
             this.onConsole?.Invoke(@"Helvar action queue full; skipped manual light refresh: " + address);
         }
 
@@ -435,8 +434,8 @@ namespace SOLNOTEC.Device.Helvar
         {
             this.onConsole?.Invoke(@"refreshLevel(address: " + address);
             // Released before querying, so a change heard during the query queues a fresh read.
-            lock (this.mRunningGetLevelAddress)
-                this.mRunningGetLevelAddress.Remove(address);
+            lock (this.mPendingLevelReads)
+                this.mPendingLevelReads.Remove(address);
 
             if (HelvarMessage.percent(this.query(HelvarMessage.query(HelvarMessage.cLoadLevel, @"@" + address)), out int level))
                 this.updateLevel(address, level);
@@ -470,25 +469,25 @@ namespace SOLNOTEC.Device.Helvar
                 return;
 
             SOLNOTECTimer timer = null;
-            timer = new SOLNOTECTimer((string tempstring) =>
+            timer = new SOLNOTECTimer((string _) =>
             {
                 respond();
                 SOLNOTECTimer oldTimer;
-                lock (this.mRestoreTimers)
+                lock (this.mDelayedReadTimers)
                 {
                     // Removes its own entry only. A newer timer for the same key stays.
-                    if (this.mRestoreTimers.TryGetValue(address, out oldTimer) && ReferenceEquals(oldTimer, timer))
-                        this.mRestoreTimers.Remove(address);
+                    if (this.mDelayedReadTimers.TryGetValue(address, out oldTimer) && ReferenceEquals(oldTimer, timer))
+                        this.mDelayedReadTimers.Remove(address);
                 }
             }, (Math.Min(delay, HelvarMessage.fadeMax) * 10) + 500, false, true);
 
-            lock (this.mRestoreTimers)
+            lock (this.mDelayedReadTimers)
             {
                 SOLNOTECTimer oldTimer;
                 // Repeated commands on one key leave a single pending read.
-                if (this.mRestoreTimers.TryGetValue(address, out oldTimer))
+                if (this.mDelayedReadTimers.TryGetValue(address, out oldTimer))
                     oldTimer.Dispose();
-                this.mRestoreTimers[address] = timer;
+                this.mDelayedReadTimers[address] = timer;
             }
         }
 
@@ -514,11 +513,11 @@ namespace SOLNOTEC.Device.Helvar
                 this.onConsole?.Invoke(@"Helvar command queue full; discarded: " + command);
         }
 
-        private void Console(string tempstring)
+        private void sendCommand(string command)
         {
-            this.onConsole?.Invoke(@"Console(" + tempstring);
+            this.onConsole?.Invoke(@"sendCommand(" + command);
             // Frames a message as '>' + text + '#'.
-            this.sendMessage(string.Format(@"{0}{1}{2}", HelvarMessage.cCommand, tempstring, HelvarMessage.cEnd));
+            this.sendMessage(string.Format(@"{0}{1}{2}", HelvarMessage.cCommand, command, HelvarMessage.cEnd));
         }
 
         private bool sendMessage(string line)
@@ -740,14 +739,14 @@ namespace SOLNOTEC.Device.Helvar
                 this.onUpdate?.Invoke(light);
         }
 
-        private void onClientException(string tempstring, System.Exception ex)
+        private void onClientException(string message, System.Exception ex)
         {
-            this.onException?.Invoke(tempstring, ex);
+            this.onException?.Invoke(message, ex);
         }
 
-        private void Console(System.Exception ex)
+        private void onClientInvalidAddress(System.Exception ex)
         {
-            this.onConsole?.Invoke(@"Console(" + ex.Message);
+            this.onConsole?.Invoke(@"onClientInvalidAddress(" + ex.Message);
             this.onInvalidIP?.Invoke();
         }
 
