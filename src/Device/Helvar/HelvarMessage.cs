@@ -210,7 +210,7 @@ namespace SOLNOTEC.Device.Helvar
 
         public static List<string> items(string answer)
         {
-            return (answer ?? string.Empty).Split(',').Select(Entry => Entry.Trim()).Where(Entry => Entry.Length > 0).ToList();
+            return (answer ?? string.Empty).Split(',').Select(entry => entry.Trim()).Where(entry => entry.Length > 0).ToList();
         }
 
         /// <summary>

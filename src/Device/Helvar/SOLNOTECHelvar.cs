@@ -27,9 +27,9 @@ namespace SOLNOTEC.Device.Helvar
         /// Queues are bounded. TryEnqueue returns false when one is full, and the callers below
         /// drop the work in that case.
         /// </summary>
-        private readonly PCQueue<HelvarMessage> mReceiveQueue = new PCQueue<HelvarMessage>(@"Helvar Receive", System.Threading.ThreadPriority.Normal, 100);
-        private readonly PCQueue<string> mCommandQueue = new PCQueue<string>(@"Helvar Command", System.Threading.ThreadPriority.Normal, 1000);
-        private readonly PCQueue<Action> mActionQueue = new PCQueue<Action>(@"Helvar Action", System.Threading.ThreadPriority.Normal, 2000);
+        private readonly PCQueue<HelvarMessage> mReceiveQueue = new PCQueue<HelvarMessage>(@"Helvar Receive", ThreadPriority.Normal, 100);
+        private readonly PCQueue<string> mCommandQueue = new PCQueue<string>(@"Helvar Command", ThreadPriority.Normal, 1000);
+        private readonly PCQueue<Action> mActionQueue = new PCQueue<Action>(@"Helvar Action", ThreadPriority.Normal, 2000);
         private readonly object mSendLock = new object();
         private readonly Dictionary<string, HelvarLight> mLights = new Dictionary<string, HelvarLight>();
         private readonly Dictionary<int, List<string>> mGroups = new Dictionary<int, List<string>>();
@@ -218,7 +218,7 @@ namespace SOLNOTEC.Device.Helvar
                 this.onConsole?.Invoke(string.Format(@"Link result: {0}", rc));
                 return rc;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 this.onException?.Invoke(@"Helvar Link", ex);
             }
@@ -458,7 +458,7 @@ namespace SOLNOTEC.Device.Helvar
                 this.readLevel(address);
         }
 
-        private void setAfter(string address, System.Action respond, int delay)
+        private void setAfter(string address, Action respond, int delay)
         {
             this.onConsole?.Invoke(string.Format(@"setAfter(address {0} delay {1})", address, delay));
 
@@ -539,7 +539,7 @@ namespace SOLNOTEC.Device.Helvar
             catch (ThreadAbortException)
             {
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 this.onException?.Invoke(@"Helvar send", ex);
             }
@@ -547,7 +547,7 @@ namespace SOLNOTEC.Device.Helvar
         }
 
         /// <summary>
-        /// All shown callers run on the action queue, so only one query is outstanding. The shared
+        /// All callers run on the action queue, so only one query is outstanding. The shared
         /// reply fields depend on that.
         /// </summary>
         private string query(string command)
@@ -587,9 +587,7 @@ namespace SOLNOTEC.Device.Helvar
 
         private void onRx(byte[] data)
         {
-            Action<string> console = this.onConsole;
-            if (console != null)
-                console(string.Format(@"onRx(count: {0})", data == null ? (int?)null : data.Length));
+            this.onConsole?.Invoke(string.Format(@"onRx(count: {0})", data?.Length));
             if (data == null || data.Length == 0)
                 return;
 
@@ -676,15 +674,14 @@ namespace SOLNOTEC.Device.Helvar
                     case HelvarMessage.cRecallDevice:
                     case HelvarMessage.cProportionDevice:
                     case HelvarMessage.cModifyDevice:
-                        string address2 = message.Address;
-                        this.setAfter(@"?" + address2, () => this.readLevel(address2), delay);
+                        this.setAfter(@"?" + message.Address, () => this.readLevel(message.Address), delay);
                         break;
                 }
             }
             catch (ThreadAbortException)
             {
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 this.onException?.Invoke(@"Helvar receive", ex);
             }
@@ -734,17 +731,17 @@ namespace SOLNOTEC.Device.Helvar
             }
 
             // A light is marked available again only while connected.
-            bool updated = (this.mConnected && light.setAvailable(true));
+            bool updated = this.mConnected && light.setAvailable(true);
             if (light.setState(level) || updated)
                 this.onUpdate?.Invoke(light);
         }
 
-        private void onClientException(string message, System.Exception ex)
+        private void onClientException(string message, Exception ex)
         {
             this.onException?.Invoke(message, ex);
         }
 
-        private void onClientInvalidAddress(System.Exception ex)
+        private void onClientInvalidAddress(Exception ex)
         {
             this.onConsole?.Invoke(@"onClientInvalidAddress(" + ex.Message);
             this.onInvalidIP?.Invoke();
