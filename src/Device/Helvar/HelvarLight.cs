@@ -11,25 +11,21 @@ namespace SOLNOTEC.Device.Helvar
         public const string cDimmer = @"Dimmer";
         public const string cRelay = @"Relay";
 
-        private readonly SOLNOTECHelvar helvar;
+        private readonly SOLNOTECHelvar mHelvar;
         private long mType;
         private string mBusAddress = string.Empty;
         private int mLevel;
         /// <summary>
         /// Starts at 100, so setOn before any non-zero level turns the light fully on.
         /// </summary>
-        private int mCurrentLevel = 100;
+        private int mOnLevel = 100;
 
         public string BusAddress
         {
             get { return this.mBusAddress; }
         }
 
-        /// <summary>
-        /// The three set overloads choose their field by argument type: string sets the bus
-        /// address, long the type and int the level.
-        /// </summary>
-        private void set(string value)
+        private void setBusAddress(string value)
         {
             this.mBusAddress = value;
         }
@@ -39,7 +35,7 @@ namespace SOLNOTEC.Device.Helvar
             get { return this.mType; }
         }
 
-        private void set(long value)
+        private void setType(long value)
         {
             this.mType = value;
         }
@@ -54,7 +50,7 @@ namespace SOLNOTEC.Device.Helvar
             get { return this.mLevel; }
         }
 
-        private void set(int value)
+        private void setLevelValue(int value)
         {
             this.mLevel = value;
         }
@@ -74,9 +70,9 @@ namespace SOLNOTEC.Device.Helvar
 
         internal HelvarLight(SOLNOTECHelvar helvar, string busAddress, long type, string name)
         {
-            this.helvar = helvar;
-            this.set(busAddress);
-            this.set(type);
+            this.mHelvar = helvar;
+            this.setBusAddress(busAddress);
+            this.setType(type);
             // For example Address.1.2.3.15. DottedComparer counts the leading "Address" as 0.
             this.ID = @"Address." + busAddress;
             this.Name = string.IsNullOrWhiteSpace(name) ? @"Light " + busAddress : name.Trim();
@@ -119,10 +115,10 @@ namespace SOLNOTEC.Device.Helvar
 
             bool newOn = newLevel > 0;
             bool updated = newOn != this.isOn || newLevel != this.Level;
-            this.set(newLevel);
+            this.setLevelValue(newLevel);
             // Remembers the last non-zero level for setOn.
             if (newOn)
-                this.mCurrentLevel = newLevel;
+                this.mOnLevel = newLevel;
 
             this.I = newLevel / 100.0;
             this.isOn = newOn;
@@ -131,8 +127,8 @@ namespace SOLNOTEC.Device.Helvar
 
         public override void setOn()
         {
-            this.onConsole?.Invoke(string.Format(@"{0}.setOn({1})", this.ID, this.mCurrentLevel));
-            this.setLevel(this.isRelay ? 100 : this.mCurrentLevel, this.TT);
+            this.onConsole?.Invoke(string.Format(@"{0}.setOn({1})", this.ID, this.mOnLevel));
+            this.setLevel(this.isRelay ? 100 : this.mOnLevel, this.TT);
         }
 
         public override void setOff()
@@ -153,9 +149,9 @@ namespace SOLNOTEC.Device.Helvar
                 this.ID, this.BusAddress, level, tt));
             int target = this.isRelay ? (level > 0 ? 100 : 0) : level;
             // Relays are sent with a transition time of 0.
-            this.helvar.send(HelvarMessage.setLevel(this.BusAddress, target, this.isRelay ? 0 : tt));
+            this.mHelvar.send(HelvarMessage.setLevel(this.BusAddress, target, this.isRelay ? 0 : tt));
             if (this.isAvailable)
-                this.helvar.updateLevel(this.BusAddress, target);
+                this.mHelvar.updateLevel(this.BusAddress, target);
         }
     }
 }
