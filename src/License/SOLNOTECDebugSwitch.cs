@@ -63,7 +63,7 @@ namespace SOLNOTEC.License
             driverVersion = SOLNOTECLicenseFiles.driverVersion(Assembly);
             if (driverVersion == string.Empty)
                 driverVersion = "/VERSION (?)/";
-            onConsole?.Invoke("Started debug and logger switch for/" + name)	;
+            onConsole?.Invoke("Started debug and logger switch for/" + name);
             if (AtStart)
                 CrestronConsole.PrintLine(Module + ":" + driverVersion + " Debug/Log enabled started at startup/");
 
